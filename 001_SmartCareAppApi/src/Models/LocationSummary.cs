@@ -1,0 +1,4 @@
+namespace SmartCareApp.Api.Models;
+
+/// <summary>FHIR Location projection for clinic-room scheduling (proposal §5.2).</summary>
+public sealed record LocationSummary(string Id, string Name, string Status);

@@ -1,0 +1,10 @@
+namespace SmartCareApp.Tests;
+
+/// <summary>Deterministic clock so past/future rules can be tested.</summary>
+internal sealed class FixedClock(DateTimeOffset now) : TimeProvider
+{
+    /// <summary>
+    /// Returns the same instant on every call, so past and future checks are repeatable.
+    /// </summary>
+    public override DateTimeOffset GetUtcNow() => now;
+}
