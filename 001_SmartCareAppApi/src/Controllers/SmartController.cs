@@ -155,12 +155,12 @@ namespace SmartCareApp.Api.Controllers
                 : 3600;
 
             var session = new SmartSession(
-                accessToken: accessToken,
-                expiresAt: _clock.GetUtcNow().AddSeconds(Math.Max(30, expiresIn - 60)),
-                patientId: GetString(root, "patient"),
-                encounterId: GetString(root, "encounter"),
-                userReference: root.TryGetProperty("profile", out var profileProp) ? GetString(profileProp, "reference") : null,
-                scope: GetString(root, "scope"));
+                AccessToken: accessToken,
+                ExpiresAt: _clock.GetUtcNow().AddSeconds(Math.Max(30, expiresIn - 60)),
+                PatientId: GetString(root, "patient"),
+                EncounterId: GetString(root, "encounter"),
+                UserReference: root.TryGetProperty("profile", out var profileProp) ? GetString(profileProp, "reference") : null,
+                Scope: GetString(root, "scope"));
 
             var sessionId = _store.AddSession(session);
             // The cookie only proves "a SMART launch happened"; the token never leaves the server.

@@ -7,11 +7,6 @@ namespace SmartCareApp.Api.Services;
 /// Normalized audit model: one row per business write with action label,
 /// correlation id and actor.
 /// </summary>
-public interface IAuditService
-{
-    Task WriteAsync(string action, string resourceType, string resourceId, string outcome, CancellationToken ct);
-}
-
 public sealed class AuditService(
     AppDbContext db,
     IHttpContextAccessor httpContextAccessor,

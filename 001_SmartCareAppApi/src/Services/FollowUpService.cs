@@ -1,5 +1,6 @@
 using SmartCareApp.Api.Common;
 using SmartCareApp.Api.Configuration;
+using SmartCareApp.Api.Exceptions;
 using SmartCareApp.Api.Fhir;
 using SmartCareApp.Api.Fhir.Models;
 using SmartCareApp.Api.Models;
@@ -41,7 +42,7 @@ public sealed class FollowUpService
         var now = _clock.GetUtcNow();
         // Without from/to the window runs from 7 days ago to 1 day ahead. For example, at noon on
         // the 10th that is noon on the 3rd to noon on the 11th. Ranges are capped at 93 days.
-        var (start, end) = IsoDateTime.ResolveRange(from, to, now.AddDays(-7), now.AddDays(1), maxRangeDays: 93);
+        var (start, end) = IsoDateTime.ResolveRange(from, to, now.AddDays(-7), now.AddDays(1), maxDays: 93);
         var grace = _scheduling.Value.NoShowGraceMinutes;
 
         var fhirAppointments = await _appointments.SearchFhirAsync(start, end, null, practitionerId, null, ct);
@@ -58,11 +59,11 @@ public sealed class FollowUpService
                 reason = $"Overdue: patient not arrived {grace}+ min after start";
                 canMark = true;
             }
-            else if (appointment.Status == AppointmentStatusFhir.Noshow)
+            else if (appointment.Status == AppointmentStatus.NoShow)
             {
                 reason = "No-show: contact patient to rebook";
             }
-            else if (appointment.Status == AppointmentStatusFhir.Pending && appointment.Start < now)
+            else if (appointment.Status == AppointmentStatus.Pending && appointment.Start < now)
             {
                 reason = "Start time passed but practitioner never confirmed";
             }
@@ -101,7 +102,7 @@ public sealed class FollowUpService
             {
                 await _appointments.UpdateStatusAsync(
                     item.AppointmentId,
-                    new AppointmentStatusUpdateRequest { Status = AppointmentStatusFhir.Noshow, Reason = "Patient did not attend" },
+                    new AppointmentStatusUpdateRequest { Status = AppointmentStatus.NoShow, Reason = "Patient did not attend" },
                     ct);
 
                 // Re-read after the update so the follow-up note is recorded against the
@@ -131,11 +132,11 @@ public sealed class FollowUpService
         var now = _clock.GetUtcNow();
         // The default window is 30 days either side of now. That 60-day span fits within the
         // 93-day cap.
-        var (start, end) = IsoDateTime.ResolveRange(from, to, now.AddDays(-30), now.AddDays(30), maxRangeDays: 93);
+        var (start, end) = IsoDateTime.ResolveRange(from, to, now.AddDays(-30), now.AddDays(30), maxDays: 93);
 
         // Entered-in-error appointments are left out of the total and every count.
         var list = (await _appointments.SearchFhirAsync(start, end, null, practitionerId, null, ct))
-            .Where(a => a.Status != AppointmentStatusFhir.EnteredInError)
+            .Where(a => a.Status != AppointmentStatus.EnteredInError)
             .ToList();
 
         int Count(Func<string, bool> match) => list.Count(a => match(a.Status));
@@ -146,11 +147,11 @@ public sealed class FollowUpService
             start,
             end,
             list.Count,
-            Count(s => s == AppointmentStatusFhir.Fulfilled),
-            Count(s => s == AppointmentStatusFhir.Cancelled),
-            Count(s => s == AppointmentStatusFhir.Noshow),
-            list.Count(a => a.Status == AppointmentStatusFhir.Booked && a.Start >= now),
-            Count(s => s == AppointmentStatusFhir.Pending || s == AppointmentStatusFhir.Proposed),
-            Count(s => s is AppointmentStatusFhir.Arrived or AppointmentStatusFhir.CheckedIn));
+            Count(s => s == AppointmentStatus.Fulfilled),
+            Count(s => s == AppointmentStatus.Cancelled),
+            Count(s => s == AppointmentStatus.NoShow),
+            list.Count(a => a.Status == AppointmentStatus.Booked && a.Start >= now),
+            Count(s => s == AppointmentStatus.Pending || s == AppointmentStatus.Proposed),
+            Count(s => s is AppointmentStatus.Arrived or AppointmentStatus.CheckedIn));
     }
 }
