@@ -5,11 +5,13 @@ using SmartCareApp.Api.Models;
 
 namespace SmartCareApp.Tests;
 
-public class AppointmentsControllerTests
+public class AppointmentsControllerTests : IDisposable
 {
     private static readonly DateTimeOffset Tomorrow = ApiFactory.Now.AddDays(1);
     private readonly ApiFactory _api = new();
     private readonly HttpClient _client;
+
+    public void Dispose() => _api.Dispose();
 
     public AppointmentsControllerTests() => _client = _api.CreateClient();
 

@@ -4,10 +4,12 @@ using SmartCareApp.Api.Models;
 
 namespace SmartCareApp.Tests;
 
-public class DirectoryControllerTests
+public class DirectoryControllerTests : IDisposable
 {
     private readonly ApiFactory _api = new();
     private readonly HttpClient _client;
+
+    public void Dispose() => _api.Dispose();
 
     public DirectoryControllerTests() => _client = _api.CreateClient();
 

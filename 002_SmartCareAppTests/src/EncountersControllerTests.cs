@@ -5,11 +5,13 @@ using SmartCareApp.Api.Models;
 
 namespace SmartCareApp.Tests;
 
-public class EncountersControllerTests
+public class EncountersControllerTests : IDisposable
 {
     private readonly ApiFactory _api = new();
     private readonly HttpClient _client;
     private readonly string _appointmentId;
+
+    public void Dispose() => _api.Dispose();
 
     public EncountersControllerTests()
     {

@@ -5,10 +5,12 @@ using SmartCareApp.Api.Models;
 
 namespace SmartCareApp.Tests;
 
-public class FollowUpsControllerTests
+public class FollowUpsControllerTests : IDisposable
 {
     private readonly ApiFactory _api = new();
     private readonly HttpClient _client;
+
+    public void Dispose() => _api.Dispose();
 
     public FollowUpsControllerTests() => _client = _api.CreateClient();
 

@@ -4,9 +4,11 @@ using SmartCareApp.Api.Fhir;
 
 namespace SmartCareApp.Tests;
 
-public class MedplumTokenProviderTests
+public class MedplumTokenProviderTests : IDisposable
 {
     private readonly ApiFactory _api = new();
+
+    public void Dispose() => _api.Dispose();
 
     private async Task<int> RequestsAfter(int seconds)
     {

@@ -9,10 +9,12 @@ using SmartCareApp.Api.Fhir;
 
 namespace SmartCareApp.Tests;
 
-public class SmartControllerTests
+public class SmartControllerTests : IDisposable
 {
     private readonly ApiFactory _api = new();
     private readonly HttpClient _client;
+
+    public void Dispose() => _api.Dispose();
 
     public SmartControllerTests() =>
         _client = _api.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
