@@ -42,8 +42,8 @@ services.AddScoped<EncounterService>();
 services.AddScoped<ObservationService>();
 services.AddScoped<FollowUpService>();
 
-// Query parameters such as iss, launch and error are optional even where they are declared as
-// non-nullable strings.
+// Non-nullable strings in request bodies are not implicitly required, so a missing field reaches
+// the FluentValidation validators and comes back as their OperationOutcome.
 services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 
 var app = builder.Build();

@@ -47,7 +47,7 @@ namespace SmartCareApp.Api.Controllers
 
         /// <summary>The SMART launch endpoint. EHR mode (iss + launch) or standalone (neither).</summary>
         [HttpGet("launch")]
-        public IActionResult Launch([FromQuery] string iss, [FromQuery] string launch)
+        public IActionResult Launch([FromQuery] string? iss, [FromQuery] string? launch)
         {
             // Only an iss equal to the configured FHIR base is accepted (case and trailing slash
             // ignored); an absent iss means a standalone launch and skips the check.
@@ -91,10 +91,10 @@ namespace SmartCareApp.Api.Controllers
         /// <summary>The Redirect URI target: exchange the code for a token, cache the session, go to the UI.</summary>
         [HttpGet("callback")]
         public async Task<IActionResult> Callback(
-            [FromQuery] string code,
-            [FromQuery] string state,
-            [FromQuery] string error,
-            [FromQuery(Name = "error_description")] string errorDescription,
+            [FromQuery] string? code,
+            [FromQuery] string? state,
+            [FromQuery] string? error,
+            [FromQuery(Name = "error_description")] string? errorDescription,
             CancellationToken ct)
         {
             // An error from the authorize endpoint ends the flow here, before the state cookie is
