@@ -29,7 +29,7 @@ public sealed class AppointmentService(
 {
     /// <summary>
     /// Both times must carry an offset. Patient, practitioner and location are looked up before the
-    /// lock is taken, so the lock covers only the overlap checks and the write.
+    /// locks are taken, so the locks cover only the overlap checks and the write.
     /// </summary>
     public async Task<AppointmentDto> CreateAsync(AppointmentCreateRequest request, CancellationToken ct)
     {
@@ -44,9 +44,11 @@ public sealed class AppointmentService(
             : await directory.RequireLocationAsync(request.LocationId, ct);
 
         // Double-booking prevention is a read-then-write sequence that two
-        // concurrent requests could both pass; the per-practitioner lock
-        // serializes it within this process.
+        // concurrent requests could both pass; the per-practitioner and
+        // per-patient locks, always taken in that order, serialize it within
+        // this process.
         using (await locks.AcquireAsync($"practitioner:{practitioner.Id}", ct))
+        using (await locks.AcquireAsync($"patient:{patient.Id}", ct))
         {
             // The practitioner is checked before the patient, so when both clash the practitioner
             // message is the one reported.
@@ -64,7 +66,7 @@ public sealed class AppointmentService(
 
             logger.LogInformation("Created Appointment/{AppointmentId} for Practitioner/{PractitionerId}",
                 created.Id, practitioner.Id);
-            // These run only after the FHIR create has succeeded, and still inside the lock. The
+            // These run only after the FHIR create has succeeded, and still inside the locks. The
             // non-null Id assumes the server assigned one on create.
             await store.RecordAppointmentAsync(created, ct);
             await audit.WriteAsync("appointment.create", "Appointment", created.Id!, "success", ct);
