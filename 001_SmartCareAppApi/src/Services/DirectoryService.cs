@@ -22,7 +22,7 @@ public sealed class DirectoryService(IFhirClient fhir, ILogger<DirectoryService>
         {
             throw RequestValidationException.For("search", "Enter a patient name or identifier.");
         }
-        if (name is not null && name.Length < 2)
+        if (!string.IsNullOrEmpty(name) && name.Length < 2)
         {
             throw RequestValidationException.For("name", "Name must have at least 2 characters.");
         }
