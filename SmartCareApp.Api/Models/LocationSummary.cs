@@ -1,4 +1,4 @@
 namespace SmartCareApp.Api.Models;
 
-/// <summary>FHIR Location projection for clinic-room scheduling (proposal §5.2).</summary>
+/// <summary>FHIR Location projection for clinic-room scheduling.</summary>
 public sealed record LocationSummary(string Id, string Name, string Status);

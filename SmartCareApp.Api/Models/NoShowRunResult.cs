@@ -1,6 +1,6 @@
 namespace SmartCareApp.Api.Models;
 
-/// <summary>One sweep of the NO_SHOW detector.</summary>
+/// <summary>One sweep of the no-show detector.</summary>
 public sealed record NoShowRunResult(
     int Checked,
     int MarkedNoShow,

@@ -7,7 +7,7 @@ using Appt = SmartCareApp.Api.Data.AppointmentWorkflow;
 namespace SmartCareApp.Api.Services;
 
 /// <summary>
-/// PostgreSQL side of the appointment pipeline (proposal §5.2 "Storage Responsibility").
+/// PostgreSQL side of the appointment pipeline.
 ///
 /// Medplum holds the FHIR resources; PostgreSQL holds the operational state: status history,
 /// encounter links, and follow-ups. Every write here is best-effort — if the table is missing
@@ -94,7 +94,7 @@ public sealed class WorkflowStore(AppDbContext db, TimeProvider clock, ILogger<W
 
     // -------------------------------------------------------------- FollowUpItem
 
-    /// Recorded once per appointment, due one day after it is created (proposal §5.2).
+    /// Recorded once per appointment, due one day after it is created.
     public Task RecordFollowUpAsync(Appointment appointment, string reason, CancellationToken ct) => SafeAsync(
         "save follow-up item",
         async () =>

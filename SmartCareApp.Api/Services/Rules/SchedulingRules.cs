@@ -4,8 +4,7 @@ using SmartCareApp.Api.Fhir.Models;
 namespace SmartCareApp.Api.Services.Rules;
 
 /// <summary>
-/// Scheduling business rules kept together and free of I/O so they are unit-testable
-/// (proposal §19, "Test structure").
+/// Scheduling business rules kept together and free of I/O so they are unit-testable.
 /// </summary>
 public static class SchedulingRules
 {
@@ -16,14 +15,14 @@ public static class SchedulingRules
     /// True when the status is one of those that hold the time slot.
     public static bool BlocksTimeSlot(string? status) => status is not null && AppointmentStatus.BlocksTimeSlot.Contains(status);
 
-    /// Booked but still not checked in past the grace window (proposal §15.2).
+    /// Booked but still not checked in past the grace window.
     public static bool IsNoShowCandidate(Appointment appointment, DateTimeOffset now, int graceMinutes) =>
         appointment.Status == "booked"
         && appointment.Start.HasValue
         && appointment.Start.Value.AddMinutes(graceMinutes) < now;
 
     /// <summary>
-    /// Overall shared status for an appointment, derived from its participants (proposal §5.2).
+    /// Overall shared status for an appointment, derived from its participants.
     /// </summary>
     /// <remarks>
     /// Uses only participants with <c>required = required</c> (other values don't count).

@@ -3,8 +3,8 @@ using SmartCareApp.Api.Fhir;
 
 namespace SmartCareApp.Api.Services.Rules;
 
-/// <summary>Legal status transitions, tracked separately per resource (proposal §5.2).</summary>
-/// <remarks>Kept free of I/O so it is unit-testable (proposal §19, "Test structure").</remarks>
+/// <summary>Legal status transitions, tracked separately per resource.</summary>
+/// <remarks>Kept free of I/O so it is unit-testable.</remarks>
 public static class StatusRules
 {
     // state -> states it may move to
