@@ -64,7 +64,7 @@ namespace SmartCareApp.Api.Controllers
             // callback can require the same browser that started the launch.
             var state = _store.AddPending(new PendingLaunch(codeVerifier, launch, _clock.GetUtcNow()));
             // SameSite=Lax survives the cross-site return redirect from Medplum (a Strict cookie would not).
-            Response.Cookies.Append("SmartCare.State", state, BuildCookie(TimeSpan.FromMinutes(10)));
+            Response.Cookies.Append(SmartSessionStore.StateCookie, state, BuildCookie(TimeSpan.FromMinutes(10)));
 
             var parameters = new Dictionary<string, string?>
             {
@@ -105,10 +105,10 @@ namespace SmartCareApp.Api.Controllers
                 return BadRequest("Medplum login failed: " + error + " " + errorDescription);
             }
 
-            var cookieState = Request.Cookies["SmartCare.State"];
+            var cookieState = Request.Cookies[SmartSessionStore.StateCookie];
             // The cookie is deleted before the comparison, so it is used at most once even when
             // the check below fails.
-            Response.Cookies.Delete("SmartCare.State");
+            Response.Cookies.Delete(SmartSessionStore.StateCookie);
 
             // Code, state and a cookie match must all hold before TakePending is called; otherwise
             // pending is null and the request gets a 400.
@@ -130,7 +130,7 @@ namespace SmartCareApp.Api.Controllers
                 ["code_verifier"] = pending.CodeVerifier,
             });
 
-            var httpClient = _httpClientFactory.CreateClient("medplum-auth");
+            var httpClient = _httpClientFactory.CreateClient(MedplumTokenProvider.HttpClientName);
             using var response = await httpClient.PostAsync(_medplumOptions.TokenPath, form, ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             if (!response.IsSuccessStatusCode)
@@ -164,7 +164,7 @@ namespace SmartCareApp.Api.Controllers
 
             var sessionId = _store.AddSession(session);
             // The cookie only proves "a SMART launch happened"; the token never leaves the server.
-            Response.Cookies.Append("SmartCare.Session", sessionId, BuildCookie(TimeSpan.FromSeconds(expiresIn)));
+            Response.Cookies.Append(SmartSessionStore.SessionCookie, sessionId, BuildCookie(TimeSpan.FromSeconds(expiresIn)));
             _logger.LogInformation("SMART launch completed (patient context: {HasPatient})", session.PatientId is not null);
             return Redirect(_smartOptions.FrontendUrl);
         }
@@ -206,7 +206,7 @@ namespace SmartCareApp.Api.Controllers
                 _store.RemoveSession(sessionId);
             }
 
-            Response.Cookies.Delete("SmartCare.Session");
+            Response.Cookies.Delete(SmartSessionStore.SessionCookie);
             return NoContent();
         }
 

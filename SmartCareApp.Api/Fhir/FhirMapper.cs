@@ -167,7 +167,7 @@ public static class FhirMapper
             Status = "in-progress",
             Class = new Coding
             {
-                System = "http://terminology.hl7.org/CodeSystem/v3-ActCode",
+                System = FhirSystems.ActCode,
                 Code = "AMB",
                 Display = "ambulatory"
             },
@@ -184,7 +184,7 @@ public static class FhirMapper
                             [
                                 new Coding
                                 {
-                                    System = "http://terminology.hl7.org/CodeSystem/v3-ParticipationType",
+                                    System = FhirSystems.ParticipationType,
                                     Code = "PPRF",
                                     Display = "primary performer"
                                 }
@@ -237,7 +237,7 @@ public static class FhirMapper
                     [
                         new Coding
                         {
-                            System = "http://terminology.hl7.org/CodeSystem/observation-category",
+                            System = FhirSystems.ObservationCategory,
                             Code = "vital-signs",
                             Display = "Vital Signs"
                         }
@@ -246,7 +246,7 @@ public static class FhirMapper
             ],
             Code = new CodeableConcept
             {
-                Coding = [new Coding { System = "http://loinc.org", Code = vital.LoincCode, Display = vital.Display }],
+                Coding = [new Coding { System = FhirSystems.Loinc, Code = vital.LoincCode, Display = vital.Display }],
                 Text = vital.Display
             },
             Subject = encounter.Subject?.Copy(),
@@ -257,7 +257,7 @@ public static class FhirMapper
             {
                 Value = value,
                 Unit = vital.Unit,
-                System = "http://unitsofmeasure.org",
+                System = FhirSystems.Ucum,
                 Code = vital.UcumCode
             },
             Note = string.IsNullOrWhiteSpace(note) ? null : [new Annotation { Text = note.Trim() }]
@@ -269,7 +269,7 @@ public static class FhirMapper
         // Only a LOINC coding is used for the catalog lookup. The code falls back to the raw LOINC
         // value, then "unknown". The display name falls back to Code.Text, then the first coding's
         // Display, then "Observation".
-        var loinc = o.Code?.Coding?.FirstOrDefault(c => c.System == "http://loinc.org")?.Code;
+        var loinc = o.Code?.Coding?.FirstOrDefault(c => c.System == FhirSystems.Loinc)?.Code;
         var vital = VitalSignCatalog.FindByLoinc(loinc);
         return new ObservationDto(
             o.Id ?? "",

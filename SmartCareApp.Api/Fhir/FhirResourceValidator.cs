@@ -148,7 +148,7 @@ public static partial class FhirResourceValidator
             if (o.ValueQuantity.Value is null) issues.Add("Observation.valueQuantity.value is required.");
             // The system must match this exact string. A missing value and a bad unit can both be
             // reported for one quantity.
-            if (o.ValueQuantity.System != "http://unitsofmeasure.org" || string.IsNullOrWhiteSpace(o.ValueQuantity.Code))
+            if (o.ValueQuantity.System != FhirSystems.Ucum || string.IsNullOrWhiteSpace(o.ValueQuantity.Code))
                 issues.Add("Observation.valueQuantity must use a UCUM unit code.");
         }
 

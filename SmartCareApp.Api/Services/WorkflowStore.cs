@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using SmartCareApp.Api.Data;
 using SmartCareApp.Api.Fhir;
 using SmartCareApp.Api.Fhir.Models;
-using Appt = SmartCareApp.Api.Data.AppointmentWorkflow;
 
 namespace SmartCareApp.Api.Services;
 
@@ -24,7 +23,7 @@ public sealed class WorkflowStore(AppDbContext db, TimeProvider clock, ILogger<W
         {
             // One timestamp for both fields, so a new row always has CreatedAt equal to UpdatedAt.
             var now = clock.GetUtcNow();
-            db.AppointmentWorkflows.Add(new Appt
+            db.AppointmentWorkflows.Add(new AppointmentWorkflow
             {
                 Id = Guid.NewGuid(),
                 AppointmentFhirId = appointment.Id,
@@ -113,7 +112,7 @@ public sealed class WorkflowStore(AppDbContext db, TimeProvider clock, ILogger<W
                 PractitionerFhirId = FhirMapper.FindActor(appointment, "Practitioner")?.IdPart ?? "",
                 Reason = reason,
                 DueAt = now.AddDays(1),
-                Status = "open",
+                Status = FollowUpStatus.Open,
                 CreatedAt = now
             });
             await db.SaveChangesAsync(ct);

@@ -27,13 +27,13 @@ public sealed class AppointmentCreateRequestValidator : AbstractValidator<Appoin
             .Cascade(CascadeMode.Stop)
             .NotEmpty().WithMessage("Start time is required.")
             .Must(v => IsoDateTime.TryParseWithOffset(v, out _))
-            .WithMessage("Use ISO 8601 with an explicit timezone, e.g. 2026-11-10T10:30:00+05:30.");
+            .WithMessage(IsoDateTime.OffsetRequiredMessage);
 
         RuleFor(x => x.End)
             .Cascade(CascadeMode.Stop)
             .NotEmpty().WithMessage("End time is required.")
             .Must(v => IsoDateTime.TryParseWithOffset(v, out _))
-            .WithMessage("Use ISO 8601 with an explicit timezone, e.g. 2026-11-10T10:30:00+05:30.");
+            .WithMessage(IsoDateTime.OffsetRequiredMessage);
 
         RuleFor(x => x.Reason).NotEmpty().WithMessage("Reason for visit is required.").MaximumLength(250);
         RuleFor(x => x.Description).MaximumLength(500);
