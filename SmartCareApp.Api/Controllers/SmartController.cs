@@ -51,7 +51,7 @@ namespace SmartCareApp.Api.Controllers
         {
             // Only an iss equal to the configured FHIR base is accepted (case and trailing slash
             // ignored); an absent iss means a standalone launch and skips the check.
-            if (!string.IsNullOrEmpty(iss) && !SameUrl(iss!, _medplumOptions.FhirBaseUri.ToString()))
+            if (!string.IsNullOrEmpty(iss) && !SameUrl(iss, _medplumOptions.FhirBaseUri.ToString()))
             {
                 _logger.LogWarning("SMART launch rejected: unknown iss");
                 return BadRequest("Unknown FHIR server (iss). This app only accepts launches from the configured Medplum.");
@@ -112,9 +112,9 @@ namespace SmartCareApp.Api.Controllers
 
             // Code, state and a cookie match must all hold before TakePending is called; otherwise
             // pending is null and the request gets a 400.
-            PendingLaunch pending = !string.IsNullOrEmpty(code) && !string.IsNullOrEmpty(state) && state == cookieState
-                ? _store.TakePending(state!)
-                : null!;
+            PendingLaunch? pending = !string.IsNullOrEmpty(code) && !string.IsNullOrEmpty(state) && state == cookieState
+                ? _store.TakePending(state)
+                : null;
             if (pending is null)
             {
                 return BadRequest("The login link is invalid or has expired. Launch SmartCare again from Medplum.");
