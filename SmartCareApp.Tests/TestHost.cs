@@ -108,7 +108,7 @@ internal sealed class InMemoryFhirClient : IFhirClient
     public IEnumerable<T> All<T>() where T : Resource =>
         _resources.Where(r => r.Key.StartsWith(typeof(T).Name + "/")).Select(r => JsonSerializer.Deserialize<T>(r.Value, FhirJson.Options)!);
 
-    public Task<T> ReadAsync<T>(string id, CancellationToken ct) where T : Resource => Task.FromResult(Get<T>(id)!);
+    public Task<T?> ReadAsync<T>(string id, CancellationToken ct) where T : Resource => Task.FromResult(Get<T>(id));
 
     public Task<T> CreateAsync<T>(T resource, CancellationToken ct) where T : Resource
     {

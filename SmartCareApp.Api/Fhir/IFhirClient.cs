@@ -12,9 +12,9 @@ namespace SmartCareApp.Api.Fhir;
 public interface IFhirClient
 {
     /// <summary>
-    /// The resource type comes from T, so only the logical id is passed.
+    /// The resource type comes from T, so only the logical id is passed. Null when it does not exist.
     /// </summary>
-    Task<T> ReadAsync<T>(string id, CancellationToken ct) where T : Resource;
+    Task<T?> ReadAsync<T>(string id, CancellationToken ct) where T : Resource;
 
     /// <summary>
     /// Searches and returns the matching resources. The query string must already be encoded
