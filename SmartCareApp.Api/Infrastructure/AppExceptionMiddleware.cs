@@ -39,13 +39,13 @@ public sealed class AppExceptionMiddleware(RequestDelegate next, ILogger<AppExce
 
     private static string IssueCode(int status) => status switch
     {
-        400 => "invalid",
-        401 => "login",
-        403 => "forbidden",
-        404 => "not-found",
-        409 => "conflict",
-        422 => "business-rule",
-        504 => "timeout",
+        StatusCodes.Status400BadRequest => "invalid",
+        StatusCodes.Status401Unauthorized => "login",
+        StatusCodes.Status403Forbidden => "forbidden",
+        StatusCodes.Status404NotFound => "not-found",
+        StatusCodes.Status409Conflict => "conflict",
+        StatusCodes.Status422UnprocessableEntity => "business-rule",
+        StatusCodes.Status504GatewayTimeout => "timeout",
         _ => "exception",
     };
 
